@@ -192,7 +192,7 @@ public sealed class MainWindow : Window
                 Group("_Datei",
                     MenuItem("Ordner scannen …", () => ChooseFolder(), "Ctrl+O"),
                     MenuItem("Erneut scannen", Rescan, "F5"),
-                    MenuItem("Zur Übersicht", BackToStart, "Ctrl+1"),
+                    MenuItem("Zur Übersicht", BackToStart, "Ctrl+D1"),
                     new Separator(),
                     MenuItem("Beenden", Close, OperatingSystem.IsWindows() ? "Alt+F4" : "Ctrl+Q")),
                 Group("_Gehe zu",
@@ -258,6 +258,20 @@ public sealed class MainWindow : Window
         stack.Children.Add(AccessHint());
 
         _content.Content = new ScrollViewer { Content = stack };
+    }
+
+    /// <summary>
+    /// Logo, product name and one line on what the page offers.
+    /// </summary>
+    private static Control BuildHeader()
+    {
+        var text = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
+        text.Children.Add(Solberia.T("Platzhirsch", 26, FontWeight.Bold));
+        text.Children.Add(Solberia.T("Wähle ein Laufwerk oder einen Ordner und sieh, was den Platz belegt.", 13, FontWeight.Normal, Solberia.Muted, true));
+        var header = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 14 };
+        header.Children.Add(Solberia.Logo(52));
+        header.Children.Add(text);
+        return header;
     }
 
     private static TextBlock SectionTitle(string text) =>
@@ -736,7 +750,7 @@ public sealed class MainWindow : Window
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
 
         var icon = node.IsDirectory
-            ? Solberia.Icon(Solberia.Icons.Folder, 20, Solberia.Hex("#5AA0F2"), fill: true)
+            ? Solberia.Icon(Solberia.Icons.Folder, 20, Solberia.Hex("#5AA0F2"), filled: true)
             : Solberia.Icon(Solberia.Icons.File, 20, Solberia.Faint);
         icon.Opacity = node.IsUnreadable ? 0.5 : 1;
         icon.VerticalAlignment = VerticalAlignment.Center;
