@@ -3,7 +3,8 @@
  * other, depth first, without following symbolic links or junctions, so no folder is entered twice
  * and no loop can form. Each directory's size and file count are the sums of its subtree, and its
  * children are sorted largest first once the subtree is complete. A directory that cannot be
- * listed is kept as an empty node marked unreadable; only an unreadable root ends the scan.
+ * listed is kept as an empty node marked unreadable; only an unreadable root ends the scan. Mount
+ * points of pseudo filesystems such as /proc are not entered.
  */
 using System.Diagnostics;
 
@@ -74,13 +75,13 @@ public static class DiskScanner
     {
         var clock = Stopwatch.StartNew();
         var root = new FileNode(displayName, path, true, null);
-        var walk = new Walk(token, progress, clock);
+        var walk = new Walk(token, progress, clock, VolumeService.PseudoMounts());
         if (!walk.List(root) || token.IsCancellationRequested) return null;
         progress(new ScanProgress(walk.Files, walk.Bytes, path));
         return new ScanResult(root, walk.Unreadable, clock.Elapsed);
     }
 
-    private sealed class Walk(CancellationToken token, Action<ScanProgress> progress, Stopwatch clock)
+    private sealed class Walk(CancellationToken token, Action<ScanProgress> progress, Stopwatch clock, HashSet<string> pseudoMounts)
     {
         private static readonly EnumerationOptions Options = new()
         {
@@ -117,6 +118,7 @@ public static class DiskScanner
                 // Symbolic links and junctions are reparse points: neither followed nor counted.
                 if (entry.Attributes.HasFlag(FileAttributes.ReparsePoint)) continue;
                 var isDirectory = entry.Attributes.HasFlag(FileAttributes.Directory);
+                if (isDirectory && pseudoMounts.Contains(entry.FullName)) continue;
                 var node = new FileNode(entry.Name, entry.FullName, isDirectory, directory);
                 if (isDirectory)
                 {

@@ -48,6 +48,14 @@ public static class VolumeService
         return volumes;
     }
 
+    /// <summary>
+    /// Mount points of the kernel's pseudo filesystems; a scan does not enter them, since their
+    /// files (such as /proc/kcore) report sizes that occupy no disk.
+    /// </summary>
+    public static HashSet<string> PseudoMounts() => OperatingSystem.IsWindows()
+        ? []
+        : DriveInfo.GetDrives().Where(d => PseudoFileSystems.Contains(d.DriveFormat)).Select(d => d.RootDirectory.FullName).ToHashSet();
+
     private static string Name(DriveInfo drive, string path)
     {
         if (OperatingSystem.IsWindows())
