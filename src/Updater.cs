@@ -56,12 +56,14 @@ public static class Updater
 
         var installed = Version.Parse(Solberia.AppVersion);
         UpdateInfo? newest = null;
+        Version? newestVersion = null;
         foreach (var item in feed.Descendants("item"))
         {
             var enclosure = item.Element("enclosure");
             var version = item.Element(Sparkle + "version")?.Value ?? enclosure?.Attribute(Sparkle + "version")?.Value;
             if (enclosure == null || version == null || !Version.TryParse(version, out var parsed) || parsed <= installed) continue;
-            if (newest != null && parsed <= Version.Parse(newest.Version)) continue;
+            if (newestVersion != null && parsed <= newestVersion) continue;
+            newestVersion = parsed;
             newest = new UpdateInfo(version,
                 (string?)enclosure.Attribute("url") ?? "",
                 long.Parse((string?)enclosure.Attribute("length") ?? "0", CultureInfo.InvariantCulture),
@@ -78,6 +80,10 @@ public static class Updater
     public static async Task<string> DownloadAsync(UpdateInfo info, IProgress<double> progress)
     {
         var path = Path.Combine(Path.GetTempPath(), $"Platzhirsch-{info.Version}.zip");
+        // The signature is fed while the bytes arrive, so the file is not read back afterwards.
+        var verifier = new Ed25519Signer();
+        verifier.Init(false, new Ed25519PublicKeyParameters(Convert.FromBase64String(PublicKey), 0));
+        long done = 0;
         using (var response = await Http.GetAsync(info.Url, HttpCompletionOption.ResponseHeadersRead))
         {
             response.EnsureSuccessStatusCode();
@@ -85,23 +91,22 @@ public static class Updater
             await using var source = await response.Content.ReadAsStreamAsync();
             await using var target = File.Create(path);
             var buffer = new byte[81920];
-            long done = 0;
             int read;
             while ((read = await source.ReadAsync(buffer)) > 0)
             {
                 await target.WriteAsync(buffer.AsMemory(0, read));
+                verifier.BlockUpdate(buffer, 0, read);
                 done += read;
                 if (total > 0) progress.Report(Math.Min(1, (double)done / total));
             }
         }
 
-        var data = await File.ReadAllBytesAsync(path);
-        if (data.Length != info.Length)
+        if (done != info.Length)
         {
             File.Delete(path);
-            throw new InvalidDataException($"Das Update ist unvollständig ({data.Length} statt {info.Length} Bytes). Es wurde nichts installiert.");
+            throw new InvalidDataException($"Das Update ist unvollständig ({done} statt {info.Length} Bytes). Es wurde nichts installiert.");
         }
-        if (!SignatureValid(data, info.EdSignature))
+        if (!SignatureValid(verifier, info.EdSignature))
         {
             File.Delete(path);
             throw new InvalidDataException("Die Signatur des Updates ist ungültig. Es wurde nichts installiert.");
@@ -109,15 +114,10 @@ public static class Updater
         return path;
     }
 
-    private static bool SignatureValid(byte[] data, string signature)
+    private static bool SignatureValid(Ed25519Signer verifier, string signature)
     {
-        byte[] bytes;
-        try { bytes = Convert.FromBase64String(signature); }
+        try { return verifier.VerifySignature(Convert.FromBase64String(signature)); }
         catch (FormatException) { return false; }
-        var verifier = new Ed25519Signer();
-        verifier.Init(false, new Ed25519PublicKeyParameters(Convert.FromBase64String(PublicKey), 0));
-        verifier.BlockUpdate(data, 0, data.Length);
-        return verifier.VerifySignature(bytes);
     }
 
     /// <summary>
