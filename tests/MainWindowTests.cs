@@ -117,7 +117,8 @@ public class MainWindowTests
         window.GetLogicalDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) as string == FileActions.RevealLabel)
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         TestApp.WaitUntil(() => File.Exists(log) && File.ReadAllLines(log).Length == 2);
-        Assert.Equal(new[] { Path.Combine(tree, "small.txt"), Path.GetDirectoryName(tree)! }, File.ReadAllLines(log));
+        // Both stand-in processes run at once, so their lines may land in either order.
+        Assert.Equal(new[] { Path.GetDirectoryName(tree)!, Path.Combine(tree, "small.txt") }, File.ReadAllLines(log).Order());
         window.Close();
     }
 }
