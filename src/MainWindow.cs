@@ -476,6 +476,7 @@ public sealed class MainWindow : Window
         _scanPath.Text = target.Path;
         _scanPath.TextTrimming = TextTrimming.PrefixCharacterEllipsis;
         _scanPath.MaxWidth = 560;
+        Unparent(_scanTitle, _scanCount, _scanPath);
 
         var column = new StackPanel { Spacing = 22, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         var spinner = new Spinner { HorizontalAlignment = HorizontalAlignment.Center };
@@ -511,6 +512,7 @@ public sealed class MainWindow : Window
     {
         // Without a tree there is nothing to show; the start page is used instead.
         if (_root == null || _current == null) { ShowStart(); return; }
+        Unparent(_upButton, _breadcrumbScroll, _summary, _sunburst, _tabContents, _tabLargest, _list, _emptyHint);
 
         // Kopfzeile
         var toolbar = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), Margin = new Thickness(10, 6) };
@@ -974,6 +976,15 @@ public sealed class MainWindow : Window
     }
 
     // MARK: – Hilfsfunktionen
+
+    /// <summary>
+    /// Takes reused controls out of the panels of the page built before, since a control may have
+    /// only one parent and the new page adds them again.
+    /// </summary>
+    private static void Unparent(params Control[] controls)
+    {
+        foreach (var control in controls) (control.Parent as Panel)?.Children.Remove(control);
+    }
 
     private static Button ToolButton(Geometry icon, string tip, Action action)
     {

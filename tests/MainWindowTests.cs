@@ -71,6 +71,24 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
+    public void RescanAndSecondScanRebuildThePages()
+    {
+        var tree = TestApp.Tree();
+        var window = Start("--scan", tree);
+        File.WriteAllBytes(Path.Combine(tree, "new.bin"), new byte[100]);
+        window.KeyPressQwerty(PhysicalKey.F5, RawInputModifiers.None);
+        TestApp.WaitUntil(() => !window.IsScanning);
+        Assert.Equal(3610, window.CurrentNode!.Size);
+
+        window.KeyPressQwerty(PhysicalKey.Digit1, RawInputModifiers.Control);
+        window.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "Benutzerordner")
+            .FindAncestorOfType<Button>()!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        TestApp.WaitUntil(() => !window.IsScanning);
+        Assert.Equal(TestApp.Home, window.CurrentNode!.FullPath);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void UnreadableRootGivesNotice()
     {
         var window = Start("--scan", Path.Combine(TestApp.Home, "fehlt"));
