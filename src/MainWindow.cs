@@ -31,8 +31,8 @@ public sealed class MainWindow : Window
     private readonly ContentControl _content = new();
 
     /// <summary>
-    /// Target of the most recent scan, set when a scan starts rather than when it ends; Rescan
-    /// repeats it and RefreshSummary reads its VolumeUsed.
+    /// Target of the shown result, set when its scan ends, so a cancelled or failed scan leaves it;
+    /// Rescan repeats it and RefreshSummary reads its VolumeUsed.
     /// </summary>
     private ScanTarget? _target;
     /// <summary>
@@ -56,6 +56,11 @@ public sealed class MainWindow : Window
     /// and finish callbacks compare their own source with it and do nothing on a mismatch.
     /// </summary>
     private CancellationTokenSource? _scan;
+    /// <summary>
+    /// Held while the largest-files search walks the tree on the thread pool and while Detach
+    /// changes it on the UI thread.
+    /// </summary>
+    private readonly object _treeLock = new();
 
     // Scan-Fortschritt
     private readonly TextBlock _scanTitle = Solberia.T("", 20, FontWeight.SemiBold);
@@ -386,7 +391,7 @@ public sealed class MainWindow : Window
     }
 
     /// <summary>
-    /// Repeats the last target unchanged, including the VolumeUsed value captured when that target
+    /// Repeats the shown result's target unchanged, including the VolumeUsed value captured when it
     /// was first chosen.
     /// </summary>
     private void Rescan()
@@ -404,7 +409,6 @@ public sealed class MainWindow : Window
         _scan?.Cancel();
         var cts = new CancellationTokenSource();
         _scan = cts;
-        _target = target;
 
         ShowScanning(target);
 
@@ -448,6 +452,7 @@ public sealed class MainWindow : Window
         // A new tree replaces the old one, navigation restarts at its root, and the list returns
         // to the contents tab.
         _root = _current = result.Root;
+        _target = target;
         _unreadable = result.UnreadableCount;
         _duration = result.Duration;
         _showLargest = false;
@@ -728,7 +733,7 @@ public sealed class MainWindow : Window
         _emptyHint.Text = "Suche die größten Dateien …";
         // LargestFiles(200) runs on the thread pool, and the result is handed to the UI thread by
         // Post.
-        Task.Run(() => current!.LargestFiles(200)).ContinueWith(task =>
+        Task.Run(() => { lock (_treeLock) return current!.LargestFiles(200); }).ContinueWith(task =>
         {
             Dispatcher.UIThread.Post(() =>
             {
@@ -934,7 +939,7 @@ public sealed class MainWindow : Window
                 // The node is detached only after the move succeeded, so the tree keeps items that
                 // are still on disk.
                 FileActions.MoveToRecycleBin(node.FullPath, node.IsDirectory);
-                Detach(node);
+                lock (_treeLock) Detach(node);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or OperationCanceledException)
             {

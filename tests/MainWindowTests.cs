@@ -80,6 +80,12 @@ public class MainWindowTests
         TestApp.WaitUntil(() => !window.IsScanning);
         Assert.Equal(3610, window.CurrentNode!.Size);
 
+        // A failed scan of another folder keeps the shown result's title and rescan target.
+        window.ScanFolder(Path.Combine(TestApp.Home, "fehlt"));
+        TestApp.WaitUntil(() => window.OwnedWindows.Count > 0);
+        window.OwnedWindows[0].Close();
+        Assert.StartsWith("Platzhirsch – " + Path.GetFileName(tree), window.Title);
+
         window.KeyPressQwerty(PhysicalKey.Digit1, RawInputModifiers.Control);
         window.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "Benutzerordner")
             .FindAncestorOfType<Button>()!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
