@@ -21,7 +21,7 @@ public sealed class App : Application
         RequestedThemeVariant = ThemeVariant.Light;
         Styles.Add(new FluentTheme());
         // Cards on the start page: volumes and folder shortcuts.
-        Add("card", new Setter(TemplatedControl.BackgroundProperty, Solberia.CardBackground),
+        Add("card", new Setter(TemplatedControl.BackgroundProperty, Ui.CardBackground),
             new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(12)),
             new Setter(TemplatedControl.PaddingProperty, new Thickness(16, 14)),
             new Setter(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Stretch),
@@ -29,14 +29,14 @@ public sealed class App : Application
         // The two list tabs; the active one is "selected".
         Add("tab", new Setter(TemplatedControl.BackgroundProperty, Brushes.Transparent),
             new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(8)),
-            new Setter(TemplatedControl.ForegroundProperty, Solberia.Muted));
-        Add("selected", new Setter(TemplatedControl.BackgroundProperty, Solberia.CardBackground),
+            new Setter(TemplatedControl.ForegroundProperty, Ui.Muted));
+        Add("selected", new Setter(TemplatedControl.BackgroundProperty, Ui.CardBackground),
             new Setter(TemplatedControl.ForegroundProperty, Brushes.Black),
             new Setter(TemplatedControl.FontWeightProperty, FontWeight.SemiBold));
         // Breadcrumb buttons; the shown folder is "current".
         Add("crumb", new Setter(TemplatedControl.BackgroundProperty, Brushes.Transparent),
             new Setter(TemplatedControl.PaddingProperty, new Thickness(6, 3)),
-            new Setter(TemplatedControl.ForegroundProperty, Solberia.Muted));
+            new Setter(TemplatedControl.ForegroundProperty, Ui.Muted));
         Add("current", new Setter(TemplatedControl.ForegroundProperty, Brushes.Black),
             new Setter(TemplatedControl.FontWeightProperty, FontWeight.SemiBold));
         // Icon buttons of the result toolbar.

@@ -1,6 +1,6 @@
 /*
  * Two small drawn controls: UsageBar fills the used fraction of a rounded track in the colour that
- * Solberia.UsageColor picks for it, and Spinner turns an arc for as long as it is shown, driven by
+ * Ui.UsageColor picks for it, and Spinner turns an arc for as long as it is shown, driven by
  * a timer that runs only while the control is in the visual tree.
  */
 using Avalonia;
@@ -24,10 +24,10 @@ public sealed class UsageBar : Control
     public override void Render(DrawingContext context)
     {
         var radius = Bounds.Height / 2;
-        context.DrawRectangle(Solberia.Track, null, new Rect(Bounds.Size), radius, radius);
+        context.DrawRectangle(Ui.Track, null, new Rect(Bounds.Size), radius, radius);
         if (_fraction <= 0) return;
         var filled = new Rect(0, 0, Math.Max(Bounds.Height, Bounds.Width * _fraction), Bounds.Height);
-        context.DrawRectangle(new SolidColorBrush(Solberia.UsageColor(_fraction)), null, filled, radius, radius);
+        context.DrawRectangle(new SolidColorBrush(Ui.UsageColor(_fraction)), null, filled, radius, radius);
     }
 }
 
@@ -57,7 +57,7 @@ public sealed class Spinner : Control
         var radius = Math.Min(Bounds.Width, Bounds.Height) / 2 - thickness;
         if (radius <= 0) return;
         var center = new Point(Bounds.Width / 2, Bounds.Height / 2);
-        context.DrawEllipse(null, new Pen(Solberia.Track, thickness), center, radius, radius);
+        context.DrawEllipse(null, new Pen(Ui.Track, thickness), center, radius, radius);
 
         Point At(double degrees)
         {
@@ -70,6 +70,6 @@ public sealed class Spinner : Control
             ctx.BeginFigure(At(_angle), false);
             ctx.ArcTo(At(_angle + 100), new Size(radius, radius), 0, false, SweepDirection.Clockwise);
         }
-        context.DrawGeometry(null, new Pen(Solberia.Accent, thickness, lineCap: PenLineCap.Round), arc);
+        context.DrawGeometry(null, new Pen(Ui.Accent, thickness, lineCap: PenLineCap.Round), arc);
     }
 }

@@ -51,13 +51,13 @@ public static partial class Dialogs
         w.Height = 560;
         w.CanResize = true;
 
-        var close = Solberia.Btn("Schließen", w.Close, primary: true);
+        var close = Ui.Btn("Schließen", w.Close, primary: true);
         close.IsDefault = true;
 
         var dock = new DockPanel { Margin = new Thickness(20) };
         // The button row is added first and docked at the bottom, so the ScrollViewer, added last,
         // fills the remaining space.
-        dock.Children.Add(Solberia.Dock(ButtonRow(close), Dock.Bottom));
+        dock.Children.Add(Ui.Dock(ButtonRow(close), Dock.Bottom));
         dock.Children.Add(new ScrollViewer
         {
             Content = new SelectableTextBlock

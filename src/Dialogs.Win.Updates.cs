@@ -25,7 +25,7 @@ public static partial class Dialogs
             if (info is not null)
                 await UpdateOffer(owner, info);
             else if (manual)
-                await Info(owner, "Updates", $"Du hast die neueste Version ({Solberia.AppVersion}).");
+                await Info(owner, "Updates", $"Du hast die neueste Version ({Ui.AppVersion}).");
         }
         catch (Exception e)
         {
@@ -52,32 +52,32 @@ public static partial class Dialogs
             Spacing = 14,
             Children =
             {
-                Solberia.Logo(56),
+                Ui.Logo(56),
                 new StackPanel
                 {
                     VerticalAlignment = VerticalAlignment.Center,
                     Children =
                     {
-                        Solberia.T($"Version {info.Version} ist verfügbar", 16, weight: FontWeight.Bold),
-                        Solberia.T($"Installiert: {Solberia.AppVersion}", 12, FontWeight.Normal, Solberia.Muted),
+                        Ui.T($"Version {info.Version} ist verfügbar", 16, weight: FontWeight.Bold),
+                        Ui.T($"Installiert: {Ui.AppVersion}", 12, FontWeight.Normal, Ui.Muted),
                     },
                 },
             },
         });
         if (info.Notes.Length > 0)
-            content.Children.Add(Solberia.T(info.Notes, 13, wrap: true));
+            content.Children.Add(Ui.T(info.Notes, 13, wrap: true));
 
         // bar.Value takes the reported values directly, so the range 0 to 1 expects progress as a
         // fraction; the bar stays hidden until a download starts.
         var bar = new ProgressBar { Minimum = 0, Maximum = 1, Height = 6, MinHeight = 6, IsVisible = false };
-        var status = Solberia.T("", 12, FontWeight.Normal, Solberia.Muted, true);
+        var status = Ui.T("", 12, FontWeight.Normal, Ui.Muted, true);
         content.Children.Add(bar);
         content.Children.Add(status);
 
-        var later = Solberia.Btn("Später", w.Close);
+        var later = Ui.Btn("Später", w.Close);
         Button now = null!;
         // The empty action leaves all the work to the async Click handler attached below.
-        now = Solberia.Btn("Jetzt aktualisieren", () => { }, primary: true);
+        now = Ui.Btn("Jetzt aktualisieren", () => { }, primary: true);
         now.IsDefault = true;
         now.Click += async (_, _) =>
         {

@@ -25,7 +25,7 @@ public static partial class Dialogs
     static Window Frame(string title, double width = 440) => new()
     {
         Title = title,
-        Icon = Solberia.AppWindowIcon,
+        Icon = Ui.AppWindowIcon,
         Width = width,
         SizeToContent = SizeToContent.Height,
         CanResize = false,
@@ -58,7 +58,7 @@ public static partial class Dialogs
         var w = Frame(title);
         // Passing w.Close as the click action makes OK only close the window, which completes the
         // task returned below.
-        var ok = Solberia.Btn("OK", w.Close, primary: true);
+        var ok = Ui.Btn("OK", w.Close, primary: true);
         // IsDefault lets Enter trigger OK.
         ok.IsDefault = true;
 
@@ -68,8 +68,8 @@ public static partial class Dialogs
             Spacing = 10,
             Children =
             {
-                Solberia.T(title, 16, weight: FontWeight.Bold),
-                Solberia.T(message, 13, wrap: true),
+                Ui.T(title, 16, weight: FontWeight.Bold),
+                Ui.T(message, 13, wrap: true),
                 ButtonRow(ok),
             },
         };
@@ -85,11 +85,11 @@ public static partial class Dialogs
         // bar all report no confirmation.
         var result = false;
 
-        var cancel = Solberia.Btn("Abbrechen", w.Close);
+        var cancel = Ui.Btn("Abbrechen", w.Close);
         // IsCancel maps Escape to this button.
         cancel.IsCancel = true;
-        var go = Solberia.Btn(confirm, () => { result = true; w.Close(); });
-        go.Background = Solberia.Danger;
+        var go = Ui.Btn(confirm, () => { result = true; w.Close(); });
+        go.Background = Ui.Danger;
         go.Foreground = Brushes.White;
         // The red button is also the Enter default, so pressing Enter confirms the destructive
         // action.
@@ -107,15 +107,15 @@ public static partial class Dialogs
                     Spacing = 14,
                     Children =
                     {
-                        Solberia.Icon(Solberia.Icons.Trash, 34, Solberia.Danger),
+                        Ui.Icon(Ui.Icons.Trash, 34, Ui.Danger),
                         new StackPanel
                         {
                             Spacing = 6,
                             Width = 330,
                             Children =
                             {
-                                Solberia.T(title, 15, weight: FontWeight.Bold, wrap: true),
-                                Solberia.T(message, 13, FontWeight.Normal, Solberia.Muted, true),
+                                Ui.T(title, 15, weight: FontWeight.Bold, wrap: true),
+                                Ui.T(message, 13, FontWeight.Normal, Ui.Muted, true),
                             },
                         },
                     },
@@ -141,7 +141,7 @@ public static partial class Dialogs
             Spacing = 6,
             HorizontalAlignment = HorizontalAlignment.Center,
         };
-        var logo = Solberia.Logo(96);
+        var logo = Ui.Logo(96);
         logo.HorizontalAlignment = HorizontalAlignment.Center;
         stack.Children.Add(logo);
         // The (IBrush?)null cast in the first entry types the tuple's brush element as nullable,
@@ -150,13 +150,13 @@ public static partial class Dialogs
         foreach (var (text, size, weight, brush) in new[]
         {
             ("Platzhirsch", 18.0, FontWeight.Bold, (IBrush?)null),
-            ($"Version {Solberia.AppVersion}", 12.0, FontWeight.Normal, Solberia.Muted),
+            ($"Version {Ui.AppVersion}", 12.0, FontWeight.Normal, Ui.Muted),
             ("Eine kostenlose App von RenbeMex.", 13.0, FontWeight.Normal, null),
-            ("Zeigt, wer auf deiner Platte den Platz belegt.", 13.0, FontWeight.Normal, Solberia.Muted),
-            ("© 2026 RenbeMex UG", 12.0, FontWeight.Normal, Solberia.Muted),
+            ("Zeigt, wer auf deiner Platte den Platz belegt.", 13.0, FontWeight.Normal, Ui.Muted),
+            ("© 2026 RenbeMex UG", 12.0, FontWeight.Normal, Ui.Muted),
         })
         {
-            var tb = Solberia.T(text, size, weight, brush, wrap: true);
+            var tb = Ui.T(text, size, weight, brush, wrap: true);
             tb.TextAlignment = TextAlignment.Center;           // mehrzeilige Texte: zentriert
             tb.HorizontalAlignment = HorizontalAlignment.Center;
             stack.Children.Add(tb);
@@ -171,8 +171,8 @@ public static partial class Dialogs
         };
         // The licence dialog gets this About window as owner; its task is not awaited, so the
         // click handler returns while the licence window stays modal above.
-        buttons.Children.Add(Solberia.Btn("Lizenzen …", () => Licenses(w)));
-        var ok = Solberia.Btn("OK", w.Close, primary: true);
+        buttons.Children.Add(Ui.Btn("Lizenzen …", () => Licenses(w)));
+        var ok = Ui.Btn("OK", w.Close, primary: true);
         ok.IsDefault = true;
         buttons.Children.Add(ok);
         stack.Children.Add(buttons);

@@ -63,13 +63,13 @@ public sealed class MainWindow : Window
     private readonly object _treeLock = new();
 
     // Scan-Fortschritt
-    private readonly TextBlock _scanTitle = Solberia.T("", 20, FontWeight.SemiBold);
+    private readonly TextBlock _scanTitle = Ui.T("", 20, FontWeight.SemiBold);
     /// <summary>
     /// These progress text blocks live for the whole window, so ShowScanning only resets their text
     /// and the progress callback writes into them.
     /// </summary>
-    private readonly TextBlock _scanCount = Solberia.T("", 15, FontWeight.Normal, Solberia.Muted);
-    private readonly TextBlock _scanPath = Solberia.T("", 11, FontWeight.Normal, Solberia.Faint);
+    private readonly TextBlock _scanCount = Ui.T("", 15, FontWeight.Normal, Ui.Muted);
+    private readonly TextBlock _scanPath = Ui.T("", 11, FontWeight.Normal, Ui.Faint);
 
     // Ergebnis
     private readonly SunburstView _sunburst = new() { Margin = new Thickness(16) };
@@ -87,7 +87,7 @@ public sealed class MainWindow : Window
     private readonly ListBox _list = new() { SelectionMode = SelectionMode.Multiple, Background = Brushes.Transparent };
     private readonly Button _tabContents = new() { Content = "Inhalt" };
     private readonly Button _tabLargest = new() { Content = "Größte Dateien" };
-    private readonly TextBlock _emptyHint = Solberia.T("", 13, FontWeight.Normal, Solberia.Muted);
+    private readonly TextBlock _emptyHint = Ui.T("", 13, FontWeight.Normal, Ui.Muted);
     private readonly Button _upButton;
     /// <summary>
     /// False shows the children of _current, true shows the largest files below it.
@@ -114,7 +114,7 @@ public sealed class MainWindow : Window
     public MainWindow()
     {
         Title = "Platzhirsch";
-        Icon = Solberia.AppWindowIcon;
+        Icon = Ui.AppWindowIcon;
         Width = 1180;
         Height = 760;
         MinWidth = 860;
@@ -124,7 +124,7 @@ public sealed class MainWindow : Window
 
         // Created once because Refresh toggles its IsEnabled and every rebuilt result toolbar
         // reuses this same instance.
-        _upButton = ToolButton(Solberia.Icons.Up, "Nach oben", GoUp);
+        _upButton = ToolButton(Ui.Icons.Up, "Nach oben", GoUp);
         _breadcrumbScroll = new ScrollViewer
         {
             HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden,
@@ -145,8 +145,8 @@ public sealed class MainWindow : Window
         SetupSunburst();
 
         var root = new DockPanel();
-        root.Children.Add(Solberia.Dock(BuildMenu(), Dock.Top));
-        root.Children.Add(Solberia.Dock(new Border { Height = 1, Background = Solberia.SeparatorBrush }, Dock.Top));
+        root.Children.Add(Ui.Dock(BuildMenu(), Dock.Top));
+        root.Children.Add(Ui.Dock(new Border { Height = 1, Background = Ui.SeparatorBrush }, Dock.Top));
         root.Children.Add(_content);
         Content = root;
 
@@ -191,7 +191,7 @@ public sealed class MainWindow : Window
         // access key.
         return new Menu
         {
-            Background = Solberia.Hex("#F7F7F9"),
+            Background = Ui.Hex("#F7F7F9"),
             Items =
             {
                 Group("_Datei",
@@ -253,10 +253,10 @@ public sealed class MainWindow : Window
         folders.Children.Add(SectionTitle("Ordner"));
         // Four columns, one for each of the four shortcut buttons added below.
         var grid = new UniformGrid { Columns = 4 };
-        grid.Children.Add(Shortcut("Ordner wählen …", Solberia.Icons.FolderPlus, () => ChooseFolder()));
-        grid.Children.Add(Shortcut("Benutzerordner", Solberia.Icons.Home, () => ScanFolder(UserFolders.Home)));
-        grid.Children.Add(Shortcut("Downloads", Solberia.Icons.Download, () => ScanFolder(UserFolders.Downloads)));
-        grid.Children.Add(Shortcut("Dokumente", Solberia.Icons.Documents, () => ScanFolder(UserFolders.Documents)));
+        grid.Children.Add(Shortcut("Ordner wählen …", Ui.Icons.FolderPlus, () => ChooseFolder()));
+        grid.Children.Add(Shortcut("Benutzerordner", Ui.Icons.Home, () => ScanFolder(UserFolders.Home)));
+        grid.Children.Add(Shortcut("Downloads", Ui.Icons.Download, () => ScanFolder(UserFolders.Downloads)));
+        grid.Children.Add(Shortcut("Dokumente", Ui.Icons.Documents, () => ScanFolder(UserFolders.Documents)));
         folders.Children.Add(grid);
         stack.Children.Add(folders);
 
@@ -271,16 +271,16 @@ public sealed class MainWindow : Window
     private static Control BuildHeader()
     {
         var text = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
-        text.Children.Add(Solberia.T("Platzhirsch", 26, FontWeight.Bold));
-        text.Children.Add(Solberia.T("Wähle ein Laufwerk oder einen Ordner und sieh, was den Platz belegt.", 13, FontWeight.Normal, Solberia.Muted, true));
+        text.Children.Add(Ui.T("Platzhirsch", 26, FontWeight.Bold));
+        text.Children.Add(Ui.T("Wähle ein Laufwerk oder einen Ordner und sieh, was den Platz belegt.", 13, FontWeight.Normal, Ui.Muted, true));
         var header = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 14 };
-        header.Children.Add(Solberia.Logo(52));
+        header.Children.Add(Ui.Logo(52));
         header.Children.Add(text);
         return header;
     }
 
     private static TextBlock SectionTitle(string text) =>
-        Solberia.T(text, 14, FontWeight.SemiBold, Solberia.Muted);
+        Ui.T(text, 14, FontWeight.SemiBold, Ui.Muted);
 
     /// <summary>
     /// The card scans the volume's path and passes volume.Used as VolumeUsed, which lets
@@ -289,34 +289,34 @@ public sealed class MainWindow : Window
     private Button VolumeCard(VolumeInfo volume)
     {
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
-        var icon = new Border { Width = 44, Child = Solberia.Icon(Solberia.Icons.Drive, 30, Solberia.Accent), VerticalAlignment = VerticalAlignment.Center };
-        grid.Children.Add(Solberia.Col(icon, 0));
+        var icon = new Border { Width = 44, Child = Ui.Icon(Ui.Icons.Drive, 30, Ui.Accent), VerticalAlignment = VerticalAlignment.Center };
+        grid.Children.Add(Ui.Col(icon, 0));
 
         var text = new StackPanel { Margin = new Thickness(14, 0), Spacing = 7 };
         var nameRow = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
-        nameRow.Children.Add(Solberia.Col(Solberia.T(volume.Name, 16, FontWeight.SemiBold), 0));
-        nameRow.Children.Add(Solberia.Col(Solberia.T("  " + volume.Path, 11, FontWeight.Normal, Solberia.Faint), 1));
-        nameRow.Children.Add(Solberia.Col(Solberia.T($"{Format.Bytes(volume.Available)} frei von {Format.Bytes(volume.Total)}", 13, FontWeight.Normal, Solberia.Muted), 2));
+        nameRow.Children.Add(Ui.Col(Ui.T(volume.Name, 16, FontWeight.SemiBold), 0));
+        nameRow.Children.Add(Ui.Col(Ui.T("  " + volume.Path, 11, FontWeight.Normal, Ui.Faint), 1));
+        nameRow.Children.Add(Ui.Col(Ui.T($"{Format.Bytes(volume.Available)} frei von {Format.Bytes(volume.Total)}", 13, FontWeight.Normal, Ui.Muted), 2));
         text.Children.Add(nameRow);
         text.Children.Add(new UsageBar(volume.UsedFraction, 8));
-        text.Children.Add(Solberia.T($"{Format.Bytes(volume.Used)} belegt · {Format.Percent(volume.Used, volume.Total)}", 11.5, FontWeight.Normal, Solberia.Muted));
-        grid.Children.Add(Solberia.Col(text, 1));
+        text.Children.Add(Ui.T($"{Format.Bytes(volume.Used)} belegt · {Format.Percent(volume.Used, volume.Total)}", 11.5, FontWeight.Normal, Ui.Muted));
+        grid.Children.Add(Ui.Col(text, 1));
 
-        grid.Children.Add(Solberia.Col(Solberia.T("›", 22, FontWeight.Normal, Solberia.Faint), 2));
+        grid.Children.Add(Ui.Col(Ui.T("›", 22, FontWeight.Normal, Ui.Faint), 2));
 
         var button = new Button { Content = grid };
         button.Classes.Add("card");
         button.Click += (_, _) => StartScan(new ScanTarget(volume.Path, volume.Name, volume.Used));
-        return Solberia.Tip(button, $"„{volume.Name}“ scannen");
+        return Ui.Tip(button, $"„{volume.Name}“ scannen");
     }
 
     private static Button Shortcut(string title, Geometry icon, Action action)
     {
         var content = new StackPanel { Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center };
-        var glyph = Solberia.Icon(icon, 24, Solberia.Accent);
+        var glyph = Ui.Icon(icon, 24, Ui.Accent);
         glyph.HorizontalAlignment = HorizontalAlignment.Center;
         content.Children.Add(glyph);
-        var label = Solberia.T(title, 13, FontWeight.Normal);
+        var label = Ui.T(title, 13, FontWeight.Normal);
         label.HorizontalAlignment = HorizontalAlignment.Center;
         content.Children.Add(label);
         var button = new Button { Content = content };
@@ -336,7 +336,7 @@ public sealed class MainWindow : Window
     private static Control AccessHint()
     {
         var row = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
-        row.Children.Add(Solberia.Col(Solberia.Icon(Solberia.Icons.Shield, 22, Solberia.Accent), 0));
+        row.Children.Add(Ui.Col(Ui.Icon(Ui.Icons.Shield, 22, Ui.Accent), 0));
         var text = new StackPanel { Spacing = 4, Margin = new Thickness(12, 0, 0, 0) };
         string title, body;
         if (!OperatingSystem.IsWindows())
@@ -349,13 +349,13 @@ public sealed class MainWindow : Window
             title = "Tipp: Für vollständige Ergebnisse als Administrator starten";
             body = "Ohne Administratorrechte bleiben manche Systemordner und die Ordner anderer Benutzer verborgen. Die Ergebnisse sind dann etwas zu klein. Rechtsklick auf Platzhirsch → „Als Administrator ausführen“.";
         }
-        text.Children.Add(Solberia.T(title, 13, FontWeight.SemiBold));
-        text.Children.Add(Solberia.T(body, 12.5, FontWeight.Normal, Solberia.Muted, true));
-        row.Children.Add(Solberia.Col(text, 1));
+        text.Children.Add(Ui.T(title, 13, FontWeight.SemiBold));
+        text.Children.Add(Ui.T(body, 12.5, FontWeight.Normal, Ui.Muted, true));
+        row.Children.Add(Ui.Col(text, 1));
 
         return new Border
         {
-            Background = Solberia.CardBackground,
+            Background = Ui.CardBackground,
             CornerRadius = new CornerRadius(12),
             Padding = new Thickness(16),
             Child = row
@@ -493,7 +493,7 @@ public sealed class MainWindow : Window
             texts.Children.Add(t);
         }
         column.Children.Add(texts);
-        var cancel = Solberia.Btn("Abbrechen", CancelScan, false);
+        var cancel = Ui.Btn("Abbrechen", CancelScan, false);
         cancel.HorizontalAlignment = HorizontalAlignment.Center;
         // IsCancel lets the Escape key trigger this button and so cancel the scan.
         cancel.IsCancel = true;
@@ -522,24 +522,24 @@ public sealed class MainWindow : Window
         // Kopfzeile
         var toolbar = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), Margin = new Thickness(10, 6) };
         var leftButtons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
-        leftButtons.Children.Add(ToolButton(Solberia.Icons.Grid, "Zur Übersicht", BackToStart));
+        leftButtons.Children.Add(ToolButton(Ui.Icons.Grid, "Zur Übersicht", BackToStart));
         leftButtons.Children.Add(_upButton);
-        toolbar.Children.Add(Solberia.Col(leftButtons, 0));
-        toolbar.Children.Add(Solberia.Col(_breadcrumbScroll, 1));
+        toolbar.Children.Add(Ui.Col(leftButtons, 0));
+        toolbar.Children.Add(Ui.Col(_breadcrumbScroll, 1));
         var rightButtons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
-        rightButtons.Children.Add(ToolButton(Solberia.Icons.Refresh, "Erneut scannen (F5)", Rescan));
+        rightButtons.Children.Add(ToolButton(Ui.Icons.Refresh, "Erneut scannen (F5)", Rescan));
         // Reveals the directory currently shown, not a selected list entry.
-        rightButtons.Children.Add(ToolButton(Solberia.Icons.Folder, FileActions.RevealLabel, () =>
+        rightButtons.Children.Add(ToolButton(Ui.Icons.Folder, FileActions.RevealLabel, () =>
         {
             if (_current != null) FileActions.Reveal(_current.FullPath);
         }));
-        toolbar.Children.Add(Solberia.Col(rightButtons, 2));
+        toolbar.Children.Add(Ui.Col(rightButtons, 2));
 
         // Karte
         var mapPane = new DockPanel();
         // The summary is docked at the bottom first so the sunburst, added last, fills the
         // remaining space.
-        mapPane.Children.Add(Solberia.Dock(_summary, Dock.Bottom));
+        mapPane.Children.Add(Ui.Dock(_summary, Dock.Bottom));
         mapPane.Children.Add(_sunburst);
 
         // Liste
@@ -557,21 +557,21 @@ public sealed class MainWindow : Window
 
         // The trash button is docked at the bottom before the list is added, so the list fills
         // whatever space is left between the tabs and the button.
-        var listPane = new DockPanel { Background = Solberia.Hex("#FBFBFC") };
-        listPane.Children.Add(Solberia.Dock(tabs, Dock.Top));
-        listPane.Children.Add(Solberia.Dock(TrashButton(), Dock.Bottom));
+        var listPane = new DockPanel { Background = Ui.Hex("#FBFBFC") };
+        listPane.Children.Add(Ui.Dock(tabs, Dock.Top));
+        listPane.Children.Add(Ui.Dock(TrashButton(), Dock.Bottom));
         listPane.Children.Add(listStack);
 
         // The map takes the remaining width, a one-pixel splitter sits between, and the list pane
         // starts 420 wide.
         var split = new Grid { ColumnDefinitions = new ColumnDefinitions("*,1,420") };
-        split.Children.Add(Solberia.Col(mapPane, 0));
-        split.Children.Add(Solberia.Col(new GridSplitter { Background = Solberia.SeparatorBrush, ResizeDirection = GridResizeDirection.Columns }, 1));
-        split.Children.Add(Solberia.Col(listPane, 2));
+        split.Children.Add(Ui.Col(mapPane, 0));
+        split.Children.Add(Ui.Col(new GridSplitter { Background = Ui.SeparatorBrush, ResizeDirection = GridResizeDirection.Columns }, 1));
+        split.Children.Add(Ui.Col(listPane, 2));
 
         var page = new DockPanel();
-        page.Children.Add(Solberia.Dock(toolbar, Dock.Top));
-        page.Children.Add(Solberia.Dock(new Border { Height = 1, Background = Solberia.SeparatorBrush }, Dock.Top));
+        page.Children.Add(Ui.Dock(toolbar, Dock.Top));
+        page.Children.Add(Ui.Dock(new Border { Height = 1, Background = Ui.SeparatorBrush }, Dock.Top));
         page.Children.Add(split);
         _content.Content = page;
         // The new page only holds the reused controls; Refresh fills them for _current.
@@ -624,7 +624,7 @@ public sealed class MainWindow : Window
         for (var i = 0; i < lineage.Count; i++)
         {
             var node = lineage[i];
-            if (i > 0) _breadcrumb.Children.Add(Solberia.T("›", 14, FontWeight.Normal, Solberia.Faint));
+            if (i > 0) _breadcrumb.Children.Add(Ui.T("›", 14, FontWeight.Normal, Ui.Faint));
             var button = new Button { Content = node.Name };
             button.Classes.Add("crumb");
             if (node == _current) button.Classes.Add("current");
@@ -650,7 +650,7 @@ public sealed class MainWindow : Window
             AddBadge(OperatingSystem.IsWindows()
                 ? $"{Format.Count(_unreadable)} Ordner nicht lesbar – als Administrator starten für alles"
                 : $"{Format.Count(_unreadable)} Ordner nicht lesbar (fehlende Berechtigung)",
-                color: Solberia.Accent);
+                color: Ui.Accent);
     }
 
     /// <summary>
@@ -660,7 +660,7 @@ public sealed class MainWindow : Window
         _summary.Children.Add(new Border
         {
             Margin = new Thickness(0, 0, 18, 0),
-            Child = Solberia.T(text, 11.5, FontWeight.Normal, color ?? Solberia.Muted)
+            Child = Ui.T(text, 11.5, FontWeight.Normal, color ?? Ui.Muted)
         });
 
     // MARK: – Liste
@@ -757,19 +757,19 @@ public sealed class MainWindow : Window
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
 
         var icon = node.IsDirectory
-            ? Solberia.Icon(Solberia.Icons.Folder, 20, Solberia.Hex("#5AA0F2"), filled: true)
-            : Solberia.Icon(Solberia.Icons.File, 20, Solberia.Faint);
+            ? Ui.Icon(Ui.Icons.Folder, 20, Ui.Hex("#5AA0F2"), filled: true)
+            : Ui.Icon(Ui.Icons.File, 20, Ui.Faint);
         icon.Opacity = node.IsUnreadable ? 0.5 : 1;
         icon.VerticalAlignment = VerticalAlignment.Center;
-        grid.Children.Add(Solberia.Col(icon, 0));
+        grid.Children.Add(Ui.Col(icon, 0));
 
         var text = new StackPanel { Margin = new Thickness(10, 0), Spacing = 3 };
-        var name = Solberia.T(node.Name + (node.IsUnreadable ? "  (nicht lesbar)" : ""), 13, FontWeight.Normal);
+        var name = Ui.T(node.Name + (node.IsUnreadable ? "  (nicht lesbar)" : ""), 13, FontWeight.Normal);
         name.TextTrimming = TextTrimming.CharacterEllipsis;
         text.Children.Add(name);
         if (_showLargest)
         {
-            var path = Solberia.T(RelativeParentPath(node), 11, FontWeight.Normal, Solberia.Muted);
+            var path = Ui.T(RelativeParentPath(node), 11, FontWeight.Normal, Ui.Muted);
             path.TextTrimming = TextTrimming.PrefixCharacterEllipsis;
             text.Children.Add(path);
         }
@@ -777,16 +777,16 @@ public sealed class MainWindow : Window
         {
             text.Children.Add(new UsageBar(reference > 0 ? (double)node.Size / reference : 0, 4) { Opacity = 0.85 });
         }
-        grid.Children.Add(Solberia.Col(text, 1));
+        grid.Children.Add(Ui.Col(text, 1));
 
         var stats = new StackPanel { Spacing = 1, HorizontalAlignment = HorizontalAlignment.Right };
-        var size = Solberia.T(Format.Bytes(node.Size), 13, FontWeight.Normal);
+        var size = Ui.T(Format.Bytes(node.Size), 13, FontWeight.Normal);
         size.HorizontalAlignment = HorizontalAlignment.Right;
-        var percent = Solberia.T(Format.Percent(node.Size, reference), 11, FontWeight.Normal, Solberia.Muted);
+        var percent = Ui.T(Format.Percent(node.Size, reference), 11, FontWeight.Normal, Ui.Muted);
         percent.HorizontalAlignment = HorizontalAlignment.Right;
         stats.Children.Add(size);
         stats.Children.Add(percent);
-        grid.Children.Add(Solberia.Col(stats, 2));
+        grid.Children.Add(Ui.Col(stats, 2));
 
         var row = new Border
         {
@@ -796,7 +796,7 @@ public sealed class MainWindow : Window
             Background = Brushes.Transparent
         };
         // Rows created while the sunburst is already hovering over their node start highlighted.
-        if (node == _hovered) row.Background = new SolidColorBrush(Solberia.AccentColor, 0.18);
+        if (node == _hovered) row.Background = new SolidColorBrush(Ui.AccentColor, 0.18);
         // Registers the row so later hover changes can find it.
         _rows[node] = row;
         return row;
@@ -824,8 +824,8 @@ public sealed class MainWindow : Window
     private Control TrashButton()
     {
         var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center };
-        content.Children.Add(Solberia.Icon(Solberia.Icons.Trash, 15, Solberia.Muted));
-        content.Children.Add(Solberia.T("Ausgewählte in den Papierkorb legen (Entf)", 12.5, FontWeight.Normal, Solberia.Muted));
+        content.Children.Add(Ui.Icon(Ui.Icons.Trash, 15, Ui.Muted));
+        content.Children.Add(Ui.T("Ausgewählte in den Papierkorb legen (Entf)", 12.5, FontWeight.Normal, Ui.Muted));
         var button = new Button
         {
             Content = content,
@@ -834,7 +834,7 @@ public sealed class MainWindow : Window
             MinHeight = 44,
             Margin = new Thickness(12),
             Background = Brushes.Transparent,
-            BorderBrush = Solberia.Hex("#C9CAD1"),
+            BorderBrush = Ui.Hex("#C9CAD1"),
             BorderThickness = new Thickness(1.5),
             CornerRadius = new CornerRadius(10)
         };
@@ -857,7 +857,7 @@ public sealed class MainWindow : Window
                 previous.Background = Brushes.Transparent;
             _hovered = node;
             if (node != null && _rows.TryGetValue(node, out var row))
-                row.Background = new SolidColorBrush(Solberia.AccentColor, 0.18);
+                row.Background = new SolidColorBrush(Ui.AccentColor, 0.18);
         };
         // A right-click on a segment opens the same menu as the list, but for that single node.
         _sunburst.NodeContextRequested += (node, anchor) =>
@@ -888,7 +888,7 @@ public sealed class MainWindow : Window
             () => Clipboard?.SetTextAsync(string.Join(Environment.NewLine, nodes.Select(n => n.FullPath)))));
         menu.Items.Add(new Separator());
         var trash = MenuItem("In den Papierkorb legen …", () => _ = RequestTrash(nodes));
-        trash.Foreground = Solberia.Danger;
+        trash.Foreground = Ui.Danger;
         menu.Items.Add(trash);
     }
 
@@ -993,9 +993,9 @@ public sealed class MainWindow : Window
 
     private static Button ToolButton(Geometry icon, string tip, Action action)
     {
-        var button = new Button { Content = Solberia.Icon(icon, 16, Solberia.Hex("#3A3A3F")) };
+        var button = new Button { Content = Ui.Icon(icon, 16, Ui.Hex("#3A3A3F")) };
         button.Classes.Add("tool");
         button.Click += (_, _) => action();
-        return Solberia.Tip(button, tip);
+        return Ui.Tip(button, tip);
     }
 }

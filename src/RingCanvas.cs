@@ -86,7 +86,7 @@ internal sealed class RingCanvas : Control
             // Ring-0 children take their own index, and every descendant inherits it, so a branch
             // keeps one hue index outwards.
             var hue = hueIndex ?? index;
-            result.Add(new Segment(child, depth, position, position + childSpan, Solberia.SegmentColor(hue, depth, child.IsDirectory)));
+            result.Add(new Segment(child, depth, position, position + childSpan, Ui.SegmentColor(hue, depth, child.IsDirectory)));
             // A directory's children share its exact angle range one ring further out.
             if (child.IsDirectory) Add(child, depth + 1, position, childSpan, hue, result);
             position += childSpan;

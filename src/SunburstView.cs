@@ -24,10 +24,10 @@ public sealed class SunburstView : Grid
     /// hole stays clickable.
     /// </summary>
     private readonly StackPanel _center = new() { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, IsHitTestVisible = false, Spacing = 2 };
-    private readonly TextBlock _upHint = Solberia.T("↑", 16, color: Solberia.Muted);
-    private readonly TextBlock _name = Solberia.T("", 15, FontWeight.SemiBold);
-    private readonly TextBlock _size = Solberia.T("", 22, FontWeight.Bold);
-    private readonly TextBlock _detail = Solberia.T("", 12, color: Solberia.Muted);
+    private readonly TextBlock _upHint = Ui.T("↑", 16, color: Ui.Muted);
+    private readonly TextBlock _name = Ui.T("", 15, FontWeight.SemiBold);
+    private readonly TextBlock _size = Ui.T("", 22, FontWeight.Bold);
+    private readonly TextBlock _detail = Ui.T("", 12, color: Ui.Muted);
     private FileNode? _node;
 
     /// <summary>A directory segment with children was clicked: show its children in the middle instead.</summary>

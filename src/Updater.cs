@@ -54,7 +54,7 @@ public static class Updater
         Directory.CreateDirectory(Path.GetDirectoryName(LastCheckFile)!);
         File.WriteAllText(LastCheckFile, DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture));
 
-        var installed = Version.Parse(Solberia.AppVersion);
+        var installed = Version.Parse(Ui.AppVersion);
         UpdateInfo? newest = null;
         Version? newestVersion = null;
         foreach (var item in feed.Descendants("item"))

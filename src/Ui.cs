@@ -1,6 +1,6 @@
 /*
  * Holds shared colours, control builders, icons and text formatting for the disk-usage views, in
- * two static classes and one record. Solberia turns a hue index and tree depth into chart segment
+ * two static classes and one record. Ui turns a hue index and tree depth into chart segment
  * colours through its own HSV conversion, and picks usage-bar colours by fill fraction. It also
  * builds text blocks, buttons and path icons, and adds chainable extensions that set docking, grid
  * and tooltip properties. Format renders sizes, percentages, counts and durations with de-DE
@@ -20,7 +20,7 @@ using Avalonia.Media.Imaging;
 
 namespace Platzhirsch.Win;
 
-public static class Solberia
+public static class Ui
 {
     public static readonly Color AccentColor = Color.FromRgb(0x42, 0x85, 0xf5);
     public static readonly IBrush Accent = new SolidColorBrush(AccentColor);
