@@ -75,9 +75,8 @@ public static partial class Dialogs
         content.Children.Add(status);
 
         var later = Ui.Btn("Später", w.Close);
-        Button now = null!;
         // The empty action leaves all the work to the async Click handler attached below.
-        now = Ui.Btn("Jetzt aktualisieren", () => { }, primary: true);
+        var now = Ui.Btn("Jetzt aktualisieren", () => { }, primary: true);
         now.IsDefault = true;
         now.Click += async (_, _) =>
         {

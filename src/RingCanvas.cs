@@ -169,8 +169,7 @@ internal sealed class RingCanvas : Control
 
     private Segment? HitTest(Point point)
     {
-        var geometry = Geometry;
-        var polar = geometry.Polar(point);
+        var polar = Geometry.Polar(point);
         if (polar == null) return null;
         var (depth, angle) = polar.Value;
         foreach (var segment in _segments)

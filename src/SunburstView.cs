@@ -42,15 +42,15 @@ public sealed class SunburstView : Grid
     public SunburstView()
     {
         _upHint.HorizontalAlignment = HorizontalAlignment.Center;
-        _upHint.TextAlignment = Avalonia.Media.TextAlignment.Center;
+        _upHint.TextAlignment = TextAlignment.Center;
         _name.HorizontalAlignment = HorizontalAlignment.Center;
-        _name.TextAlignment = Avalonia.Media.TextAlignment.Center;
-        _name.TextWrapping = Avalonia.Media.TextWrapping.Wrap;   // the chart is small, folder names are not
+        _name.TextAlignment = TextAlignment.Center;
+        _name.TextWrapping = TextWrapping.Wrap;   // the chart is small, folder names are not
         _name.MaxLines = 2;
         _size.HorizontalAlignment = HorizontalAlignment.Center;
-        _size.TextAlignment = Avalonia.Media.TextAlignment.Center;
+        _size.TextAlignment = TextAlignment.Center;
         _detail.HorizontalAlignment = HorizontalAlignment.Center;
-        _detail.TextAlignment = Avalonia.Media.TextAlignment.Center;
+        _detail.TextAlignment = TextAlignment.Center;
         _center.Children.Add(_upHint);
         _center.Children.Add(_name);
         _center.Children.Add(_size);
